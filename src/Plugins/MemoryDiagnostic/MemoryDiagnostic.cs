@@ -61,6 +61,7 @@ namespace Torritix.TechHub.Plugins
 
         public MemoryDiagnostic(IAgent agent) : base(LogId, MemoryDiagnosticInfo.Guid)
         {
+            _agent = agent;
             _cps = new Lazy<ICommonPlatformServices>(() => _agent.PluginManager.FindPluginsByType<ICommonPlatformServices>().FirstOrDefault());
 
             if (_cps == null)
@@ -68,7 +69,12 @@ namespace Torritix.TechHub.Plugins
                 _log.Error(message: ErrorMessage).Debug("The Common Platform Services plugin could not be resolved.");
             }
 
-            _retriever = new Lazy<IMemoryInfoRetriever>(() => new MemoryInfoRetriever(_log, _cps.Value));
+            _retriever = new Lazy<IMemoryInfoRetriever>(() =>
+            {
+                var retriever = new MemoryInfoRetriever(_log, _cps.Value);
+                retriever.Initialize();
+                return retriever;
+            });
 
             _log.Verbose("Constructed MemoryDiagnostic");
         }
