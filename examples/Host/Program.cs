@@ -34,8 +34,8 @@ namespace Torritix.TechHub.Examples.Host
     /// </summary>
     public class ConsoleProgress : IProgress<ProgressUpdate>
     {
-        public void Report(ProgressUpdate u) =>
-            Console.WriteLine($"{u.DeviceId} {u.TestKey} {u.Progress}% {u.ResultKey} {u.StatusCode} {u.REKey}".TrimEnd());
+        public void Report(ProgressUpdate update) =>
+            Console.WriteLine($"{update.DeviceId} {update.TestKey} {update.Progress}% {update.ResultKey} {update.StatusCode} {update.REKey}".TrimEnd());
     }
 
     public static class Program
