@@ -20,38 +20,42 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Helpers
         {
             PdhCounter counter = $@"{objectName}\{counterName}" switch
             {
-                @"Memory\Available Bytes" => new(() => Read("/proc/meminfo", "MemAvailable:") * 1024, false),
-                @"Memory\Pages/sec" => new(() => Read("/proc/vmstat", "pswpin") + Read("/proc/vmstat", "pswpout"), true),
-                @"Memory\Page Faults/sec" => new(() => Read("/proc/vmstat", "pgfault"), true),
+                @"Memory\Available Bytes" => new(sample => sample["MemAvailable:"] * 1024, false),
+                @"Memory\Pages/sec" => new(sample => sample["pswpin"] + sample["pswpout"], true),
+                @"Memory\Page Faults/sec" => new(sample => sample["pgfault"], true),
                 _ => throw new InvalidOperationException($@"The counter \{objectName}\{counterName} is not found"),
             };
             _counters.Add(counter);
             return counter;
         }
 
-        public void CollectData() => _counters.ForEach(counter => counter.Sample());
-
-        private static double Read(string path, string name) =>
-            double.Parse(File.ReadLines(path).Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
-                .First(fields => fields[0] == name)[1], CultureInfo.InvariantCulture);
+        // one sample of all counters: both files read once, at one time
+        public void CollectData()
+        {
+            var sample = new[] { "/proc/meminfo", "/proc/vmstat" }.SelectMany(File.ReadLines)
+                .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .ToDictionary(fields => fields[0], fields => double.Parse(fields[1], CultureInfo.InvariantCulture));
+            var time = Stopwatch.GetTimestamp();
+            _counters.ForEach(counter => counter.Sample(sample, time));
+        }
 
         private sealed class PdhCounter : IPdhCounter
         {
-            private readonly Func<double> _read;
+            private readonly Func<Dictionary<string, double>, double> _read;
             private readonly bool _isRate;
             private (double Value, long Time)? _previous;
             private (double Value, long Time)? _last;
 
-            public PdhCounter(Func<double> read, bool isRate)
+            public PdhCounter(Func<Dictionary<string, double>, double> read, bool isRate)
             {
                 _read = read;
                 _isRate = isRate;
             }
 
-            public void Sample()
+            public void Sample(Dictionary<string, double> sample, long time)
             {
                 _previous = _last;
-                _last = (_read(), Stopwatch.GetTimestamp());
+                _last = (_read(sample), time);
             }
 
             public T ReadValue<T>()
