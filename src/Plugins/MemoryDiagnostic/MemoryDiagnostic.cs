@@ -41,7 +41,7 @@ namespace Torritix.TechHub.Plugins
         internal const string CollectErrorMessage = "Failure executing the Memory Telemetry Data Collection.";
         internal const string ErrorMessage = "Failure during the Memory Diagnostic.";
 
-        private int? lastOverallProgressReported = 0;
+        private int? _lastOverallProgressReported = 0;
 
         private readonly IReadOnlyDictionary<string, string> MemoryAdvancedTestnameStatuscodeMap = new Dictionary<string, string>
         {
@@ -104,7 +104,7 @@ namespace Torritix.TechHub.Plugins
             var datatypeGuid = new MemoryDiagnosticResult().Metadata.GetDatatypeGuid();
             var diagnosticType = arguments.GetDiagnosticType();
 
-            lastOverallProgressReported = 0;
+            _lastOverallProgressReported = 0;
 
             var validDevices = GetDeviceStatus(datatypeGuid, itemIDs, progress, GetTestName(diagnosticType), GetTestKey(diagnosticType));
 
@@ -317,7 +317,7 @@ namespace Torritix.TechHub.Plugins
                 finally
                 {
                     progressData.OverallProgress = (int)(deviceIndex * 1.0 / totalDeviceCount * 100);
-                    lastOverallProgressReported = progressData.OverallProgress;
+                    _lastOverallProgressReported = progressData.OverallProgress;
                     progressData.IsDiagnosticCompleted = true;
                     if (deviceIndex == totalDeviceCount && progressData.OverallProgress != 100)
                     {
