@@ -204,12 +204,11 @@ namespace Torritix.TechHub.Plugins
                     }
                 });
 
-                float CostPercent = 0;
                 var subTestStatusList = new List<string>();
 
                 try
                 {
-                    _log.Debug($"{nameof(MemoryDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {CostPercent}% done");
+                    _log.Debug($"{nameof(MemoryDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: 0% done");
 
                     var memoryAdvancedSubtests = MemoryAdvancedTestnameStatuscodeMap.Keys.ToList();
                     var memoryBasicSubtests = MemoryBasicTestnameStatuscodeMap.Keys.ToList();
