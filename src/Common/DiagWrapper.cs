@@ -23,7 +23,7 @@ namespace Torritix.Common.DiagWrapper.Helper
         string GetResultsString();
         List<DiagResultInfo> GetResultList();
         List<string> GetValidItemIds();
-        bool Run(int testCase, string itemId, RunTestCallback RunTestcb);
+        bool Run(int testCase, string itemId, RunTestCallback callback);
         void SetCancelFlag(bool flag);
     }
 
@@ -35,7 +35,7 @@ namespace Torritix.Common.DiagWrapper.Helper
         public virtual string GetResultsString() => string.Empty;
         public virtual List<DiagResultInfo> GetResultList() => new();
         public virtual List<string> GetValidItemIds() => new();
-        public virtual bool Run(int testCase, string itemId, RunTestCallback RunTestcb) => false;
+        public virtual bool Run(int testCase, string itemId, RunTestCallback callback) => false;
         public virtual void SetCancelFlag(bool flag)
         {
         }

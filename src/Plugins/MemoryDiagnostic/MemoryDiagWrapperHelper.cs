@@ -39,9 +39,9 @@ namespace Torritix.TechHub.Plugins
             return false;
         }
 
-        public override bool Run(int testCase, string itemId, RunTestCallback RunTestcb)
+        public override bool Run(int testCase, string itemId, RunTestCallback callback)
         {
-            return _wrapper.RunTest(testCase, itemId, RunTestcb);
+            return _wrapper.RunTest(testCase, itemId, callback);
         }
 
         public override void SetCancelFlag(bool flag)
