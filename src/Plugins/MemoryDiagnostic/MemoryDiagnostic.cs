@@ -251,7 +251,7 @@ namespace Torritix.TechHub.Plugins
                                         progressData.Progress = 100; //trick the system because the diag's progress of 100 is false for advanced memory
                                         progressData.Duration = Google.Protobuf.WellKnownTypes.Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow) - progressData.StartTime;
                                         progress?.Report(progressData.Clone());
-                                        System.Threading.Thread.Sleep(100); //allow enough time for the UI to update
+                                        Thread.Sleep(100); //allow enough time for the UI to update
                                         var index = memoryAdvancedSubtests.IndexOf(progressData.TestName) + 1;
                                         if (index >= memoryAdvancedSubtests.Count)
                                         {

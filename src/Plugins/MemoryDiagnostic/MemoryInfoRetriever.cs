@@ -82,7 +82,7 @@ namespace Torritix.TechHub.Plugins
             }).Select(dimmInfo =>
             {
                 dimmInfo.Name = dimmInfo.Location;
-                dimmInfo.DRAMFrequencyInMHz = dimmInfo.MemoryType >= 18u && dimmInfo.ConfiguredSpeedInMTs != null ? (ulong?)((ulong)dimmInfo.ConfiguredSpeedInMTs / 2) : dimmInfo.ConfiguredSpeedInMTs;
+                dimmInfo.DRAMFrequencyInMHz = dimmInfo.MemoryType >= 18u && dimmInfo.ConfiguredSpeedInMTs != null ? dimmInfo.ConfiguredSpeedInMTs / 2 : dimmInfo.ConfiguredSpeedInMTs;
                 dimmInfo.Capability.Add("Memorychip");
                 return dimmInfo;
             });
@@ -98,7 +98,7 @@ namespace Torritix.TechHub.Plugins
                 _log.Error("Unknown error during WMI query in GetMaxSupportedMemory");
                 throw new NotSupportedException("Unknown error during WMI query");
             }
-            return mo.GetValueOrDefault("MaxCapacity", default(ulong))!;
+            return mo.GetValueOrDefault("MaxCapacity", default(ulong));
         }
         private ulong GetTotalMemoryCapacityInBytes()
         {
@@ -113,7 +113,7 @@ namespace Torritix.TechHub.Plugins
             }
             foreach (var mo in mos)
             {
-                totalCapacity += mo.GetValueOrDefault("Capacity", default(ulong))!;
+                totalCapacity += mo.GetValueOrDefault("Capacity", default(ulong));
             }
 
             return totalCapacity;
