@@ -188,7 +188,7 @@ namespace Torritix.TechHub.Plugins
                 }
 
                 // Add the rest of the system memory information
-                var esmMemory = CommodityDataCommonFormat.GetCommonType<SystemMemoryInfo>(metadata, memInfo.Info, "Memory_0", isAtLeastOneInstanceExists: true);
+                var esmMemory = CommodityDataCommonFormat.GetCommonType<SystemMemoryInfo>(metadata, memInfo.Info, MemoryDiagnostic.MemoryId, isAtLeastOneInstanceExists: true);
                 data.Add(esmMemory);
 
                 return data;
