@@ -191,7 +191,6 @@ namespace Torritix.TechHub.Plugins
 
             return await Task.Run(() =>
             {
-                //+++implementing cancellation+++
                 using CancellationTokenRegistration cancellationTokenRegistration = cancellationToken.Register(() =>
                 {
                     try
